@@ -111,14 +111,12 @@ class LauncherTest(unittest.TestCase):
     def test_corrupt_download_keeps_installed_files(self):
         self.publish(FILES, 1)
         self.run_launcher()
-        with open(os.path.join(self.game, ".gs_manifest"), "rb") as f:
-            record = f.read()
+        record = self.read(".gs_manifest")
         self.publish(dict(FILES, **{"readme.txt": b"hi v2"}), 2)
         self.write(os.path.join(self.srv, "files", "readme.txt"), b"HI V2")
         self.assertIn("file is corrupted", self.run_launcher(code=1))
         self.assertEqual(self.read("readme.txt"), b"hello")
-        with open(os.path.join(self.game, ".gs_manifest"), "rb") as f:
-            self.assertEqual(f.read(), record)
+        self.assertEqual(self.read(".gs_manifest"), record)
 
     def test_list_rules_skip_unsafe_and_malformed_lines(self):
         self.publish(FILES, 1)
