@@ -31,6 +31,7 @@ internal static class Launcher
     static string GameDir;
 
     static long done, total;
+    static Mutex single;        // 같은 설치 폴더의 중복 실행을 막는 뮤텍스
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     static extern int MessageBoxW(IntPtr h, string text, string caption, uint type);
@@ -91,8 +92,8 @@ internal static class Launcher
         bool first;
         // The mutex name comes from InstallDir.GetHashCode(), so two launchers pointed at the same
         // folder share one name. The mutex is disposed only after the game process has started and
-        // the short wait has passed.
-        using (new Mutex(true, "GoldAndSilkLauncher_" + InstallDir.GetHashCode(), out first)) // 게임까지 다 켜질 때까지 붙잡음 — 같은 설치 폴더의 중복 실행을 막습니다
+        // the short wait has passed, or released just before a self-update starts the new launcher.
+        using (single = new Mutex(true, "GoldAndSilkLauncher_" + InstallDir.GetHashCode(), out first)) // 게임까지 다 켜질 때까지 붙잡음 — 같은 설치 폴더의 중복 실행을 막습니다
         {
             if (!first)
             {
@@ -330,14 +331,15 @@ internal static class Launcher
                 Download(Base + "/GoldAndSilkSetup.exe", np, rLSize, rLHash.ToLowerInvariant(), false);
                 string oldimg = self + ".old"; if (File.Exists(oldimg)) File.Delete(oldimg);
                 // The .old copy left here is deleted by InstallSelf on the next start, once this
-                // process is no longer running. The new process is started before this one exits,
-                // so InstallDir must stay the same for the mutex and the install path to match.
+                // process is no longer running. The mutex is released before the new process starts,
+                // and InstallDir stays the same so the mutex and the install path match.
                 File.Move(self, oldimg); // 실행 중인 파일은 지울 수 없지만 옮길 수는 있습니다
                 File.Move(np, self);
                 // Every original argument is passed on quoted with its inner quotes removed, so
                 // the restarted launcher keeps --dir, --base and the deep link.
                 var sb = new StringBuilder(); foreach (var a in args) sb.Append('"').Append(a.Replace("\"", "")).Append("\" ");
                 var psi = new ProcessStartInfo(self, sb.ToString()) { UseShellExecute = false };
+                single.ReleaseMutex(); single.Close(); // 새 런처가 뮤텍스를 잡을 수 있게 먼저 놓습니다
                 Process.Start(psi);
                 Environment.Exit(0);
             }
