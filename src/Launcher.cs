@@ -69,9 +69,8 @@ internal static class Launcher
     {
         try { Console.OutputEncoding = Encoding.UTF8; Console.Title = "Gold and Silk"; } catch { }
         try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
-        // The value 0x3000 is Tls13. The enum name is not defined on .NET 4.5, and if the runtime
-        // rejects the value, TLS 1.2 stays in effect.
-        try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000; } catch { } // Tls13 — 오래된 .NET 대비
+        // If the runtime rejects TLS 1.3, TLS 1.2 stays in effect.
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { } // 오래된 .NET 대비
 
         string deep = null;
         bool verify = false;
