@@ -143,8 +143,7 @@ internal static class Launcher
         string real = Path.Combine(InstallDir, ExeName);
 
         // 지난 갱신 때 남긴 옛 사본은 — 실행 중이 아니면 — 여기서 걷어 냅니다.
-        string oldCopy;
-        try { oldCopy = real + ".old"; if (File.Exists(oldCopy)) File.Delete(oldCopy); } catch { }
+        try { string oldCopy = real + ".old"; if (File.Exists(oldCopy)) File.Delete(oldCopy); } catch { }
 
         if (!IsWindows) return self; // 다른 OS 에서는 프로토콜·바로가기 없이 자기 자리에서 실행합니다
 
