@@ -223,11 +223,11 @@ internal static class Launcher
             // A file line needs a 64-character first field and a numeric size. Anything else is
             // skipped silently, so a malformed line never aborts the whole parse.
             if (parts.Length < 3 || parts[0].Length != 64 || !long.TryParse(parts[1], out sz)) continue;
-            string p2 = parts[2].Replace('\\', '/');
+            string rel = parts[2].Replace('\\', '/');
             // Paths with "..", a leading slash or a drive colon are dropped, so every entry stays
             // under GameDir.
-            if (p2.Contains("..") || p2.StartsWith("/") || p2.Contains(":")) continue; // 목록 파일이지만 믿지 않습니다
-            list.Add(new Entry { hash = parts[0].ToLowerInvariant(), size = sz, path = p2 });
+            if (rel.Contains("..") || rel.StartsWith("/") || rel.Contains(":")) continue; // 목록 파일이지만 믿지 않습니다
+            list.Add(new Entry { hash = parts[0].ToLowerInvariant(), size = sz, path = rel });
         }
         return list;
     }
